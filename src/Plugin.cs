@@ -31,8 +31,9 @@ namespace SolbeRel
             Instance = this;
             Settings.Bind(Config);
             EnvironmentalTracker.Start();
-            // Patched under the plugin id, so UnpatchSelf removes only these patches.
-            harmony = Harmony.CreateAndPatchAll(Assembly.GetExecutingAssembly(), Id);
+            // Patched under the plugin id, so UnpatchAll(Id) removes only these patches.
+            harmony = new Harmony(Id);
+            harmony.PatchAll(Assembly.GetExecutingAssembly());
             hud = gameObject.AddComponent<KillfeedHud>();
             SceneManager.sceneLoaded += SceneLoaded;
             Logger.LogInfo("zip's killfeed 1.3.1 loaded. Hold Tab to view the scoreboard.");
@@ -98,7 +99,7 @@ namespace SolbeRel
             foreach (KeyValuePair<string, Func<IGameModeHandler, IEnumerator>> pair in hooks)
                 GameModeManager.RemoveHook(pair.Key, pair.Value);
             if (harmony != null)
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(Id);
             if (hud != null)
                 Destroy(hud);
             EnvironmentalTracker.Stop();

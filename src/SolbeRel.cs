@@ -1,7 +1,6 @@
 using BepInEx;
 using HarmonyLib;
 using Photon.Pun;
-using SoundImplementation;
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -97,7 +96,7 @@ namespace SolbeRel
             // be the last impact. Only enemies get credit.
             Get(victimId).DamageReceived += amount;
             if (cause == DeathCause.Unknown)
-                cause = ultimate ? DeathCause.Ultimate : isVoid ? DeathCause.Void : attackerId >= 0 ? DeathCause.Player : DeathCause.Hazard;
+                cause = ultimate ? DeathCause.Ultimate : isVoid ? DeathCause.Void : attackerId >= 0 ? DeathCause.Bullet : DeathCause.Hazard;
             life.Last = new Impact { Attacker = attackerId, Ultimate = ultimate, UltimateId = ultimateId ?? "",
                                      Void = isVoid, Lethal = lethal, Cause = cause };
             if (!IsEnemy(attackerId, victimId)) return;
