@@ -1,0 +1,14 @@
+// Stand-in for the InControl input library: an action set bound to an input device (none means mouse and keyboard).
+namespace InControl
+{
+    /// <summary>A controller.</summary>
+    public class InputDevice
+    {
+    }
+
+    public abstract class PlayerActionSet
+    {
+        /// <summary>The device driving these actions; null means mouse and keyboard.</summary>
+        public InputDevice Device { get; set; }
+    }
+}

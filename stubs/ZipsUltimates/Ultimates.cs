@@ -1,0 +1,67 @@
+// Stand-in for the optional companion mod "zip's ults" (assembly ZipsUltimates), which the plug-in
+// reads only by reflection: the per-player controller, the damage marker, and the input entry points
+// that the plug-in's input guard patches.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace ZipsUltimates
+{
+    /// <summary>Sits on a player's object. The Is* flags name the ultimate's family and variant.</summary>
+    public sealed class UltimateController : MonoBehaviour
+    {
+        public bool HasUltimate;
+        public bool IsArsenal, IsLauncher, IsGuard, IsFortress, IsVeil, IsTimeStop, IsPeek, IsPeekBoom, IsStrike, IsOrbital, IsRain, IsRainingDeath, IsSupernova;
+        public UltimateState State = new UltimateState();
+        public float Overheal;
+        /// <summary>Set by PollInput: the fire input (left mouse button) is held.</summary>
+        public bool FireHeld;
+        /// <summary>Set by Plugin.RequestArsenalInput.</summary>
+        public bool ArsenalInput;
+
+        private void Update()
+        {
+            PollInput();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void PollInput()
+        {
+            FireHeld = Input.GetMouseButton(0);
+        }
+    }
+
+    public sealed class UltimateState
+    {
+        /// <summary>0 to 100.</summary>
+        public float Charge;
+    }
+
+    /// <summary>Marks an object whose damage comes from an ultimate.</summary>
+    public sealed class UltimateDamageOrigin : MonoBehaviour
+    {
+        public bool SupernovaPrimary;
+    }
+
+    public sealed class ArsenalState
+    {
+        public int Shots;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Fire(UltimateController controller)
+        {
+            Shots++;
+        }
+    }
+
+    public static class Plugin
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void RequestArsenalInput(UltimateController controller, bool held)
+        {
+            if (controller != null)
+            {
+                controller.ArsenalInput = held;
+            }
+        }
+    }
+}
