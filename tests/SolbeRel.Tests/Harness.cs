@@ -1,0 +1,26 @@
+using System.IO;
+using SolbeRel.Example;
+
+namespace SolbeRel.Tests
+{
+    /// <summary>A fresh world with the plug-in loaded as the loader does, driven by example-host commands.</summary>
+    internal sealed class Harness
+    {
+        internal readonly StringWriter Output = new StringWriter();
+        internal readonly Script Script;
+
+        internal Harness(params string[] lines)
+        {
+            Script = new Script(Output);
+            Play(lines);
+        }
+
+        internal Harness Play(params string[] lines)
+        {
+            Script.Run(lines);
+            return this;
+        }
+
+        internal static CombatStats Stats(int id) => CombatTracker.Ledger.Get(id);
+    }
+}
