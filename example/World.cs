@@ -8,7 +8,7 @@ namespace SolbeRel.Example
     /// The host's part: the game's managers, the plug-in loaded as the loader does it, and players
     /// built from the game's components.
     /// </summary>
-    internal static class World
+    internal static partial class World
     {
         internal static GameObject Loader;
         internal static GM_ArmsRace Mode;

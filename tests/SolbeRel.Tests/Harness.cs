@@ -11,6 +11,8 @@ namespace SolbeRel.Tests
 
         internal Harness(params string[] lines)
         {
+            // Each test starts from the default settings: a setting changed by an earlier test is saved in this file.
+            File.Delete(Path.Combine("BepInEx", "config", Plugin.Id + ".cfg"));
             Script = new Script(Output);
             Play(lines);
         }
