@@ -28,6 +28,8 @@ namespace SolbeRel.Example
             Loader = new GameObject("BepInEx_Manager");
             Loader.AddComponent<Plugin>();
             Host.Frame();
+            // The game starts: a match begins afresh (the plug-in's totals are static and outlive an earlier world).
+            UnboundLib.GameModes.GameModeManager.TriggerHook("GameStart");
         }
 
         internal static Player Find(int id)
