@@ -73,7 +73,7 @@ namespace SolbeRel.Example
                 if (d.Text != null) text = d.Text.Trim().Length == 0 ? null : "\"" + d.Text + "\"";
                 else if (d.Texture == "UnityWhite") text = d.Rect.width <= 6 && d.Rect.height >= 16 && d.Color.maxColorComponent > .5f && Hue(d.Color) != "white" ? "|" + Hue(d.Color) + "|" : null;
                 else if (d.Texture.Contains("corner mask")) text = null;
-                else text = "[" + d.Texture + (d.Image is Texture2D image ? ", " + Hue(Average(image)) : "") + "]";
+                else text = "[" + d.Texture + (d.Image is Texture2D image ? Original(image) + ", " + Hue(Average(image)) : "") + "]";
                 if (text != null) items.Add((d.Rect.x, d.Rect.center.y, text));
             }
             var lines = new List<string>();
@@ -90,6 +90,14 @@ namespace SolbeRel.Example
                 row.Add(item);
             }
             return lines;
+        }
+
+        /// <summary>A copy (the feed freezes its pictures) is named after the live picture it was copied from.</summary>
+        private static string Original(Texture2D copy)
+        {
+            Color32[] pixels = copy.GetPixels32();
+            Texture2D source = UnityEngine.Object.FindObjectsOfType<Texture2D>().FirstOrDefault(t => t.name != copy.name && t.width == copy.width && t.height == copy.height && t.GetPixels32().SequenceEqual(pixels));
+            return source ? " = " + source.name : "";
         }
 
         private static Color Average(Texture2D texture)

@@ -20,6 +20,7 @@ namespace SolbeRel.Example
             PhotonNetwork.OfflineMode = true;
             PhotonNetwork.InRoom = false;
             PhotonNetwork.SentEvents.Clear();
+            PhotonNetwork.LocalPlayer = new Photon.Realtime.Player(1);
             GameObject game = new GameObject("Game");
             game.AddComponent<PlayerManager>();
             game.AddComponent<GameManager>();
@@ -68,14 +69,13 @@ namespace SolbeRel.Example
             CharacterData data = go.AddComponent<CharacterData>();
             go.AddComponent<OutOfBoundsHandler>();
             if (id != 0) data.playerActions.Device = new InputDevice();
+            view.Owner = id == 0 ? PhotonNetwork.LocalPlayer : new Photon.Realtime.Player(id + 1);
             if (nickname != null)
             {
                 PhotonNetwork.OfflineMode = false;
                 PhotonNetwork.InRoom = true;
-                view.Owner = id == 0 ? PhotonNetwork.LocalPlayer : new Photon.Realtime.Player(id + 1);
                 view.Owner.NickName = nickname;
             }
-            else view.Owner = PhotonNetwork.LocalPlayer;
             data.isPlaying = true;
             return player;
         }
