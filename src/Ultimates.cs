@@ -449,6 +449,8 @@ internal static class UltimateBridge
             }
         }
         icons.Clear();
+        // The unloading plug-in removed the guard's patches, so a reloaded one installs them again.
+        UltimateInputGuard.installed = false;
     }
 }
 
@@ -458,7 +460,7 @@ internal static class UltimateBridge
 /// </summary>
 internal static class UltimateInputGuard
 {
-    static bool installed;
+    internal static bool installed;
     const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
     internal static void EnsureInstalled()
@@ -476,7 +478,7 @@ internal static class UltimateInputGuard
             {
                 return;
             }
-            Harmony harmony = new Harmony("example.solberel");
+            Harmony harmony = new Harmony(Plugin.Id);
             Patch(harmony, assembly, "ZipsUltimates.UltimateController", "PollInput", nameof(PollInput));
             Patch(harmony, assembly, "ZipsUltimates.ArsenalState", "Fire", nameof(Fire));
             Patch(harmony, assembly, "ZipsUltimates.Plugin", "RequestArsenalInput", nameof(RequestInput));
