@@ -1,7 +1,8 @@
 // Stand-in for the optional companion mod "zip's ults" (assembly ZipsUltimates), which the plug-in
 // reads only by reflection: the per-player controller, the damage marker, and the input entry points
-// that the plug-in's input guard patches.
+// that the plug-in's input guard patches, and the mod's own patch that lets overheal soak a hit.
 using System.Runtime.CompilerServices;
+using HarmonyLib;
 using UnityEngine;
 
 namespace ZipsUltimates
@@ -17,6 +18,24 @@ namespace ZipsUltimates
         public bool FireHeld;
         /// <summary>Set by Plugin.RequestArsenalInput.</summary>
         public bool ArsenalInput;
+
+        /// <summary>The mod patches the game once: a player's overheal takes a hit before health does.</summary>
+        static UltimateController()
+        {
+            new Harmony("zips.ultimates").Patch(AccessTools.Method(typeof(HealthHandler), "DoDamage"), new HarmonyMethod(typeof(UltimateController), nameof(Soak)));
+        }
+
+        private static void Soak(HealthHandler __instance, ref Vector2 damage)
+        {
+            UltimateController controller = __instance.GetComponent<UltimateController>();
+            if (controller == null || controller.Overheal <= 0f)
+            {
+                return;
+            }
+            float soaked = Mathf.Min(controller.Overheal, damage.magnitude);
+            controller.Overheal -= soaked;
+            damage -= damage.normalized * soaked;
+        }
 
         private void Update()
         {
