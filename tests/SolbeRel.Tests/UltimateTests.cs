@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
 using SolbeRel.Example;
-using UnboundLib.GameModes;
 using UnityEngine;
 using Xunit;
 using ZipsUltimates;
@@ -32,14 +31,6 @@ namespace SolbeRel.Tests
         static string Pixels(Texture image) => Convert.ToBase64String(((Texture2D)image).GetPixels32().SelectMany(c => new[] { c.r, c.g, c.b, c.a }).ToArray());
 
         static bool Gold(Color c) => (c.r, c.g, c.b) == (1f, .82f, .35f);
-
-        /// <summary>A fresh world whose match has started (the ledger's totals begin at zero), playing these lines.</summary>
-        static Harness Match(params string[] lines)
-        {
-            var harness = new Harness();
-            GameModeManager.TriggerHook("GameStart");
-            return harness.Play(lines);
-        }
 
         [Fact]
         public void TheUltimateColumnShowsTheChargeRingPercentAndIconOfEachVariant()
@@ -71,7 +62,7 @@ namespace SolbeRel.Tests
         [Fact]
         public void AnUltimateKillIsCreditedAsUltimateDamageWithItsIconInTheFeed()
         {
-            var harness = Match("player 0 0", "player 1 1", "player 2 1", "player 3 1", "ult 0 orbital-cannon 100");
+            var harness = new Harness("player 0 0", "player 1 1", "player 2 1", "player 3 1", "ult 0 orbital-cannon 100");
             var feed = new List<KillEvent>();
             CombatTracker.Ledger.Feed += feed.Add;
             try
@@ -92,7 +83,7 @@ namespace SolbeRel.Tests
         [Fact]
         public void TheOverhealReserveHeldBeforeAHitCountsInTheLossUpToWhatWasHeld()
         {
-            var harness = Match("player 0 0", "player 1 1", "overheal 1 50", "ulthit 0 1 80");
+            var harness = new Harness("player 0 0", "player 1 1", "overheal 1 50", "ulthit 0 1 80");
             // The companion's overheal took 50, health 30: both are lost.
             Assert.Equal(70f, World.Find(1).data.health);
             Assert.Equal((80d, 80d), (Harness.Stats(1).DamageReceived, Harness.Stats(0).DamageDealt));
