@@ -1,5 +1,6 @@
 using InControl;
 using Photon.Pun;
+using UnboundLib.GameModes;
 using UnityEngine;
 
 namespace SolbeRel.Example
@@ -20,6 +21,7 @@ namespace SolbeRel.Example
             PhotonNetwork.OfflineMode = true;
             PhotonNetwork.InRoom = false;
             PhotonNetwork.SentEvents.Clear();
+            EscapeMenuHandler.isEscMenu = false;
             GameObject game = new GameObject("Game");
             game.AddComponent<PlayerManager>();
             game.AddComponent<GameManager>();
@@ -28,6 +30,8 @@ namespace SolbeRel.Example
             Loader = new GameObject("BepInEx_Manager");
             Loader.AddComponent<Plugin>();
             Host.Frame();
+            // The framework announces a new game: a fresh world starts a fresh match.
+            GameModeManager.TriggerHook("GameStart");
         }
 
         internal static Player Find(int id)

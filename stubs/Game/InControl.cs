@@ -4,6 +4,8 @@ namespace InControl
     /// <summary>A controller.</summary>
     public class InputDevice
     {
+        /// <summary>Whether its fire trigger is held.</summary>
+        public bool ShootHeld;
     }
 
     public abstract class PlayerActionSet

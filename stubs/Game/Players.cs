@@ -169,7 +169,10 @@ public class HealthHandler : MonoBehaviour
     }
 }
 
-/// <summary>The player's input state, read each frame from mouse and keyboard for the local player without a device.</summary>
+/// <summary>
+/// The player's input state, read each frame for this client's players: from the controller's trigger for a player
+/// with a device, else from mouse and keyboard. A remote player's state comes over the network and is left as set.
+/// </summary>
 public class GeneralInput : MonoBehaviour
 {
     public bool shootIsPressed;
@@ -181,12 +184,13 @@ public class GeneralInput : MonoBehaviour
     private void Update()
     {
         CharacterData data = GetComponent<CharacterData>();
-        bool local = data != null && data.view != null && data.view.IsMine && (data.playerActions == null || data.playerActions.Device == null);
-        bool shoot = local && Input.GetMouseButton(0);
+        if (data == null || data.view == null || !data.view.IsMine) return;
+        InputDevice device = data.playerActions != null ? data.playerActions.Device : null;
+        bool shoot = device != null ? device.ShootHeld : Input.GetMouseButton(0);
         shootWasPressed = shoot && !shootIsPressed;
         shootWasReleased = !shoot && shootIsPressed;
         shootIsPressed = shoot;
-        direction = local ? new Vector3(Axis(KeyCode.D, KeyCode.A), Axis(KeyCode.W, KeyCode.S), 0f) : Vector3.zero;
+        direction = device == null ? new Vector3(Axis(KeyCode.D, KeyCode.A), Axis(KeyCode.W, KeyCode.S), 0f) : Vector3.zero;
     }
 
     private static float Axis(KeyCode positive, KeyCode negative)
