@@ -1,5 +1,6 @@
 using InControl;
 using Photon.Pun;
+using UnboundLib.GameModes;
 using UnityEngine;
 
 namespace SolbeRel.Example
@@ -21,6 +22,7 @@ namespace SolbeRel.Example
             PhotonNetwork.InRoom = false;
             PhotonNetwork.SentEvents.Clear();
             PhotonNetwork.LocalPlayer = new Photon.Realtime.Player(1);
+            EscapeMenuHandler.isEscMenu = false;
             GameObject game = new GameObject("Game");
             game.AddComponent<PlayerManager>();
             game.AddComponent<GameManager>();
@@ -29,8 +31,8 @@ namespace SolbeRel.Example
             Loader = new GameObject("BepInEx_Manager");
             Loader.AddComponent<Plugin>();
             Host.Frame();
-            // The game starts: a match begins afresh (the plug-in's totals are static and outlive an earlier world).
-            UnboundLib.GameModes.GameModeManager.TriggerHook("GameStart");
+            // The framework announces a new game: a fresh world starts a fresh match.
+            GameModeManager.TriggerHook("GameStart");
         }
 
         internal static Player Find(int id)
