@@ -52,6 +52,13 @@ public class NetworkPhysicsObject : MonoBehaviour
         if (body && data && data.input) body.velocity += (Vector2)data.input.direction * PushForce * Time.fixedDeltaTime / body.mass;
     }
 
+    /// <summary>A collision with a player (the other party of the host's collision message) hurts that player.</summary>
+    private void OnCollisionEnter2D(Collision2D collision)
+    {
+        CharacterData player = collision.gameObject ? collision.gameObject.GetComponentInParent<CharacterData>() : null;
+        if (player) OnPlayerCollision(collision.relativeVelocity, player);
+    }
+
     /// <summary>The crate hit a player at the collision's relative velocity: the damage is that momentum, with no attacker.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPlayerCollision(Vector2 collision, CharacterData player)
