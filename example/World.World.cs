@@ -56,6 +56,7 @@ namespace SolbeRel.Example
         /// </summary>
         internal static void CrateHit(Player pusher, Player victim, float damage, string how, bool chain)
         {
+            if (!(damage > 0f) || float.IsInfinity(damage)) throw new ArgumentException("the damage must be a number above 0");
             Vector2 to = victim.transform.position;
             Vector2 dir = pusher ? (to - (Vector2)pusher.transform.position).normalized : new Vector2(1f, 0f);
             NetworkPhysicsObject crate = Crate(0);
