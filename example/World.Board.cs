@@ -16,7 +16,7 @@ namespace SolbeRel.Example
 
         /// <summary>
         /// A catalogue card, made once per world: one per build class, with changes in its components (and rows
-        /// printed to match) or in printed rows only, and the effect cards by name.
+        /// printed to match) or in printed rows only, and the effect cards of CardChoice.
         /// </summary>
         internal static CardInfo Card(string name)
         {
@@ -36,7 +36,7 @@ namespace SolbeRel.Example
                 case "RUBBER SHOT": go.AddComponent<Gun>().reflects = 4; Rows(card, "Bounces", "+4", true); break;
                 case "DRUM MAG": Rows(card, "Ammo", "+6", true, "Reload time", "-0.5s", true); break;
                 case "BULWARK": go.AddComponent<Block>().additionalBlocks = 1; Rows(card, "Blocks", "+1", true); break;
-                case "SAW": case "TOXIC CLOUD": case "EXPLOSIVE BULLET": case "POISON": break;
+                case "SAW": case "TOXIC CLOUD": case "EXPLOSIVE BULLET": case "POISON": UnityEngine.Object.Destroy(go); return EffectCard(name);
                 default: UnityEngine.Object.Destroy(go); throw new ArgumentException("no card '" + name + "'");
             }
             return Cards[name] = card;

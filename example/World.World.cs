@@ -147,7 +147,7 @@ namespace SolbeRel.Example
         /// registers them on its next scan): SAW adds a saw; TOXIC CLOUD (a spawner of a cloud) and
         /// EXPLOSIVE BULLET are hit effects of the gun; POISON is a part added to each bullet.
         /// </summary>
-        internal static CardInfo Card(string name)
+        private static CardInfo EffectCard(string name)
         {
             if (!CardChoice.instance) new GameObject("Card choice").AddComponent<CardChoice>();
             CardInfo card = CardChoice.instance.cards.FirstOrDefault(c => c && string.Equals(c.cardName, name, StringComparison.OrdinalIgnoreCase));
@@ -177,7 +177,7 @@ namespace SolbeRel.Example
                 .Append(GunCard("EXPLOSIVE BULLET", new ObjectsToSpawn { effect = blast.gameObject }))
                 .Append(GunCard("POISON", new ObjectsToSpawn { AddToProjectile = poison.gameObject })).ToArray();
             Host.Run(.5f);
-            return Card(name);
+            return EffectCard(name);
         }
 
         /// <summary>A prefab: a component on an object kept under an inactive holder (its copies are live).</summary>

@@ -27,12 +27,14 @@ namespace UnityEngine
         internal static bool MouseDown;
         private static readonly Queue<Vector2> Clicks = new Queue<Vector2>();
 
-        /// <summary>Destroys every live object (OnDestroy called) and resets time, input, clicks and GUI state.</summary>
+        /// <summary>
+        /// Destroys every live object (OnDestroy called) and resets input, clicks and GUI state. The clock runs on, as a
+        /// game's never restarts.
+        /// </summary>
         public static void Reset()
         {
             foreach (GameObject go in Object.Live.Values.OfType<GameObject>().Where(g => g.transform.parent == null).ToArray()) Object.Destroy(go);
             foreach (Object o in Object.Live.Values.ToArray()) Object.Destroy(o);
-            Time.Reset();
             Keys.Clear();
             Mouse = Vector2.zero;
             MouseDown = false;
@@ -140,14 +142,6 @@ namespace UnityEngine
             exactTime += dt;
             deltaTime = unscaledDeltaTime = fixedDeltaTime = dt;
             frameCount++;
-        }
-
-        internal static void Reset()
-        {
-            exactTime = 0d;
-            deltaTime = unscaledDeltaTime = 0f;
-            fixedDeltaTime = 1f / 60f;
-            frameCount = 0;
         }
     }
 

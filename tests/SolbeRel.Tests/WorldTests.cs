@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using SolbeRel.Example;
@@ -12,15 +11,6 @@ namespace SolbeRel.Tests
 {
     public class WorldTests
     {
-        public WorldTests()
-        {
-            // The plug-in's state is static: each test starts a new match, and since the stand-in host
-            // restarts the clock for each test, which a game never does, the half-second scans start over.
-            CombatTracker.ResetMatch();
-            foreach (Type t in new[] { typeof(EnvironmentalTracker), typeof(NativeEffectSources) })
-                t.GetField("nextScan", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
-        }
-
         static string[] Feed(Harness h) => h.Play("feed").Output.ToString().Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("feed: ")).ToArray();
 
         [Fact]
@@ -80,7 +70,7 @@ namespace SolbeRel.Tests
             Vector2 at = victim.transform.position;
             void Hit(float hint, float damage, Vector2 offset, Player attacker = null)
             {
-                World.Receive(1, 1, 1, 0, (int)DeathCause.Hazard, at.x, at.y, hint, "", PhotonNetwork.Time);
+                World.Receive(2, 1, 1, 0, (int)DeathCause.Hazard, at.x, at.y, hint, "", PhotonNetwork.Time);
                 victim.data.healthHandler.DoDamage(new Vector2(0f, -damage), at + offset, Color.white, null, attacker);
             }
             Hit(40f, 41f, new Vector2(.3f, .2f));
