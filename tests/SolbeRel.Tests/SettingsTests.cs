@@ -14,9 +14,6 @@ namespace SolbeRel.Tests
     {
         static readonly string[] Match = { "player 0 0", "player 1 1", "player 2 1", "player 3 1", "shoot 0 1 200", "shoot 0 2 200", "shoot 0 3 200", "wait 0.5", "show" };
 
-        /// <summary>A fresh world where a game starts: the GameStart hook clears what earlier worlds of this process tallied.</summary>
-        static Harness Game(params string[] lines) => new Harness("start").Play(lines);
-
         static MenuControl[] OpenMenu() => Unbound.Menus.Last(m => m.Name == Plugin.DisplayName).Open().GetComponentsInChildren<MenuControl>();
 
         /// <summary>The feed's notices on screen: one killer name label each.</summary>
@@ -45,7 +42,7 @@ namespace SolbeRel.Tests
         [Fact]
         public void TheMenuShowsItsControlsAndEachChangesItsSettingAtOnce()
         {
-            var harness = Game("menu");
+            var harness = new Harness("menu");
             Assert.Contains("menu 'zip's killfeed':", harness.Output.ToString());
             MenuControl[] controls = OpenMenu();
             Assert.Equal(new[] { "Text", "Toggle", "Toggle", "Slider", "Slider", "Slider", "Slider", "Text" }, controls.Select(c => c.Kind.ToString()));
@@ -68,7 +65,7 @@ namespace SolbeRel.Tests
         [Fact]
         public void TheFeedFollowsItsSettingsOnTheNextFrame()
         {
-            var harness = Game(Match);
+            var harness = new Harness(Match);
             Assert.Equal(3, Killers().Length);
             Assert.True(Backdrop(.78f));
             harness.Play("set Visible 2", "set Killfeed scale 1.5", "set Background 0.4", "show");
@@ -87,7 +84,7 @@ namespace SolbeRel.Tests
         [Fact]
         public void TheBoardFollowsItsSwitchAndItsKey()
         {
-            var harness = Game(Match);
+            var harness = new Harness(Match);
             harness.Play("set Enable scoreboard off", "key Tab down", "show");
             Assert.False(KillfeedHud.IsOpen);
             Assert.False(Board());
@@ -111,7 +108,7 @@ namespace SolbeRel.Tests
         [InlineData("removeplayers")]
         public void EachMatchResetClearsTotalsFeedAndCachedBuilds(string reset)
         {
-            var harness = Game("player 0 0", "player 1 1", "shoot 0 1 200", "wait 0.3", "key Tab down", "key Tab up", "show");
+            var harness = new Harness("player 0 0", "player 1 1", "shoot 0 1 200", "wait 0.3", "key Tab down", "key Tab up", "show");
             Assert.Equal((1, 1), (Harness.Stats(0).FinalBlows, Harness.Stats(1).Deaths));
             Assert.Single(Killers());
             Assert.Equal(2, World.CachedBuilds());
@@ -137,7 +134,7 @@ namespace SolbeRel.Tests
         [Fact]
         public void UnloadingRemovesHooksSceneHandlerPatchesHudAndTextures()
         {
-            var harness = Game("player 0 0", "player 1 1", "shoot 0 1 200", "wait 0.3", "key Tab down", "key Tab up", "show");
+            var harness = new Harness("player 0 0", "player 1 1", "shoot 0 1 200", "wait 0.3", "key Tab down", "key Tab up", "show");
             static bool Made(Texture t) => t.name.StartsWith("Zip") || t.name.StartsWith("Kestrel");
             Assert.Contains(Object.FindObjectsOfType<Texture>(), Made);
             harness.Play("quit");
