@@ -73,7 +73,7 @@ namespace SolbeRel.Example
                 if (d.Text != null) text = d.Text.Trim().Length == 0 ? null : "\"" + d.Text + "\"";
                 else if (d.Texture == "UnityWhite") text = d.Rect.width <= 6 && d.Rect.height >= 16 && d.Color.maxColorComponent > .5f && Hue(d.Color) != "white" ? "|" + Hue(d.Color) + "|" : null;
                 else if (d.Texture.Contains("corner mask")) text = null;
-                else text = "[" + d.Texture + (d.Image is Texture2D image ? Original(image) + ", " + Hue(Average(image)) : "") + "]";
+                else text = "[" + d.Texture + (d.Image is Texture2D image ? (d.Texture == "Zip frozen notice" ? Original(image) : "") + ", " + Hue(Average(image)) : "") + "]";
                 if (text != null) items.Add((d.Rect.x, d.Rect.center.y, text));
             }
             var lines = new List<string>();
@@ -92,7 +92,7 @@ namespace SolbeRel.Example
             return lines;
         }
 
-        /// <summary>A copy (the feed freezes its pictures) is named after the live picture it was copied from.</summary>
+        /// <summary>A feed notice's frozen copy of a picture is named after the live picture it was copied from.</summary>
         private static string Original(Texture2D copy)
         {
             Color32[] pixels = copy.GetPixels32();
