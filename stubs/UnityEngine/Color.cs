@@ -27,7 +27,6 @@ namespace UnityEngine
         public static Color red => new Color(1f, 0f, 0f, 1f);
         public static Color green => new Color(0f, 1f, 0f, 1f);
         public static Color blue => new Color(0f, 0f, 1f, 1f);
-        public static Color gray => new Color(.5f, .5f, .5f, 1f);
 
         public float maxColorComponent => Math.Max(r, Math.Max(g, b));
 
