@@ -12,7 +12,7 @@ namespace SolbeRel.Tests
         internal Harness(params string[] lines)
         {
             // Each test starts from the default settings: a setting changed by an earlier test is saved in this file.
-            File.Delete(Path.Combine("BepInEx", "config", Plugin.Id + ".cfg"));
+            if (File.Exists(World.ConfigPath)) File.Delete(World.ConfigPath);
             Script = new Script(Output);
             Play(lines);
         }
