@@ -131,7 +131,7 @@ namespace SolbeRel.Example
         }
 
         /// <summary>The last menu registered under the plug-in's name, opened as its button does.</summary>
-        private static GameObject OpenMenu(out ModMenu entry)
+        internal static GameObject OpenMenu(out ModMenu entry)
         {
             entry = Unbound.Menus.LastOrDefault(m => m.Name == Plugin.DisplayName) ?? throw new ArgumentException("no menu '" + Plugin.DisplayName + "' registered");
             return entry.Open();

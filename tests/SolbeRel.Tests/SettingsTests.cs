@@ -14,7 +14,7 @@ namespace SolbeRel.Tests
     {
         static readonly string[] Match = { "player 0 0", "player 1 1", "player 2 1", "player 3 1", "shoot 0 1 200", "shoot 0 2 200", "shoot 0 3 200", "wait 0.5", "show" };
 
-        static MenuControl[] OpenMenu() => Unbound.Menus.Last(m => m.Name == Plugin.DisplayName).Open().GetComponentsInChildren<MenuControl>();
+        static MenuControl[] OpenMenu() => Script.OpenMenu(out _).GetComponentsInChildren<MenuControl>();
 
         /// <summary>The feed's notices on screen: one killer name label each.</summary>
         static Drawn[] Killers() => Host.Drawn.Where(d => d.Text == "PLAYER 1").ToArray();
