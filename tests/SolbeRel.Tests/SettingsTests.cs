@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using HarmonyLib;
 using SolbeRel.Example;
-using UnboundLib;
 using UnboundLib.GameModes;
 using UnboundLib.Utils.UI;
 using UnityEngine;
