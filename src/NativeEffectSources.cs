@@ -147,7 +147,7 @@ namespace SolbeRel
 
         /// <summary>
         /// Unknown never tags anything. Without overwrite, an existing cause wins. Added tags are
-        /// listed so Dispose can remove them.
+        /// listed so Dispose can remove them; tags on destroyed objects leave the list as new ones join.
         /// </summary>
         internal static void Stamp(GameObject go, DeathCause cause, bool overwrite = false)
         {
@@ -157,6 +157,7 @@ namespace SolbeRel
             if (!stamp)
             {
                 stamp = go.AddComponent<NativeEffectStamp>();
+                Stamps.RemoveAll(old => !old);
                 Stamps.Add(stamp);
             }
             if (overwrite || stamp.Cause == DeathCause.Unknown)
