@@ -30,7 +30,8 @@ namespace SolbeRel.Example
             game.AddComponent<MapManager>().currentMap = new MapWrapper { Map = new GameObject("Map").AddComponent<Map>() };
             Loader = new GameObject("BepInEx_Manager");
             Loader.AddComponent<Plugin>();
-            Host.Frame();
+            // Half a second lets the plug-in's scans see the new map before play, as a game's loading does.
+            Host.Run(.5f);
             // The framework announces a new game: a fresh world starts a fresh match.
             GameModeManager.TriggerHook("GameStart");
         }
