@@ -1,12 +1,5 @@
-using BepInEx;
-using HarmonyLib;
-using Photon.Pun;
 using System;
 using System.Collections.Generic;
-using TMPro;
-using UnboundLib;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace SolbeRel
 {
