@@ -253,13 +253,13 @@ namespace SolbeRel
 					// Accepted only from the owner of the named player's view, with a send time
 					// within 2 s of room time.
 					if(key==null||key.Length>1024||p==null||p.data.view.OwnerActorNr!=e.Sender||Math.Abs(PhotonNetwork.Time-Convert.ToDouble(data[5]))>2)return;
-					int c=Convert.ToInt32(data[4]);if(c!=5&&c!=6)return;
+					int c=Convert.ToInt32(data[4]);if(c!=(int)DeathCause.PhysicsObject&&c!=(int)DeathCause.ChainReaction)return;
 					Graph.Remember(key,actor,(DeathCause)c,CombatTracker.Now);
 				}
 				else if(kind==1&&data.Length==10)
 				{
 					int victim=Convert.ToInt32(data[2]);Player p=KillfeedHud.Find(victim);if(p==null||p.data.view.OwnerActorNr!=e.Sender||Math.Abs(PhotonNetwork.Time-Convert.ToDouble(data[9]))>2)return;
-					int c=Convert.ToInt32(data[4]);if(c<4||!Enum.IsDefined(typeof(DeathCause),c))return;
+					int c=Convert.ToInt32(data[4]);if(c<(int)DeathCause.Hazard||!Enum.IsDefined(typeof(DeathCause),c))return;
 					float x=Convert.ToSingle(data[5]),y=Convert.ToSingle(data[6]),m=Convert.ToSingle(data[7]);if(float.IsNaN(x)||float.IsInfinity(x)||float.IsNaN(y)||float.IsInfinity(y)||float.IsNaN(m)||float.IsInfinity(m)||m<0)return;
 					string subject=data[8] as string;if(subject==null||subject.Length>1024)return;
 					PutHint(victim,new DamageHint{Actor=Convert.ToInt32(data[3]),Kind=(DeathCause)c,Position=new Vector2(x,y),Magnitude=m,Until=CombatTracker.Now+1,Subject=subject});
