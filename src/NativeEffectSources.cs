@@ -303,8 +303,8 @@ namespace SolbeRel
             EnvironmentalTracker.DamageHint hint = EnvironmentalTracker.Consume(__instance.GetComponent<Player>(), damagingPlayer, damage, position);
             DeathCause kind = active != null ? active.Kind : DeathCause.Unknown;
             // The source is the active scope's source, else the weapon, else the damaged object.
-            Component source = active != null ? (Component)active.Source
-                : damagingWeapon ? (Component)damagingWeapon.transform : __instance.transform;
+            Component source = active != null ? active.Source
+                : damagingWeapon ? damagingWeapon.transform : __instance.transform;
             Player actor = damagingPlayer;
             if (hint != null)
             {

@@ -458,10 +458,9 @@ namespace SolbeRel
                     // Everything is drawn around y = 0.5, so only the middle 96 rows (48–143) of
                     // the 192-square canvas are kept. Particle dots sit at 0.5 ± width, which is
                     // at most 0.26–0.74, or rows 50–142, so they stay inside the slice.
-                    Texture2D slice = new Texture2D(192, 96, TextureFormat.RGBA32, false)
+                    oneOff = new Texture2D(192, 96, TextureFormat.RGBA32, false)
                     { name = full.name, filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp,
                         hideFlags = HideFlags.HideAndDontSave };
-                    oneOff = slice;
                     oneOff.SetPixels(full.GetPixels(0, 48, 192, 96));
                     oneOff.Apply(false, false);
                     UnityEngine.Object.Destroy(full);
