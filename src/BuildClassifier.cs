@@ -150,7 +150,7 @@ namespace SolbeRel
             float ammo = gun ? gun.ammo : 0f;
             float reload = gun ? 1f - gun.reloadTime : 0f;
             // Negated so that a shorter added reload time scores as positive.
-            float reloadWorld = gun ? -gun.reloadTimeAdd : 0f;
+            float reloadSeconds = gun ? -gun.reloadTimeAdd : 0f;
             // PeltaRio' Sacrifice Block writes its special Block itself and may leave it disabled.
             // A disabled modifier is still an authored Block card, with the same capacity field on the normal card.
             bool hasBlock = block && (block.additionalBlocks != 0 || block.cdAdd != 0f || Mathf.Abs(block.cdMultiplier - 1f) > 0.0001f ||
@@ -165,7 +165,7 @@ namespace SolbeRel
             // as a damage DEBUFF and false-classify a Block Guardian as a Damage build.  A pure Block ultimate
             // therefore contributes no continuing build-role tendency; its Block component remains authoritative.
             float damageText = 0f, healthText = 0f, speedText = 0f, lifestealText = 0f, regenText = 0f;
-            float reflectsText = 0f, ammoText = 0f, reloadText = 0f, reloadWorldText = 0f;
+            float reflectsText = 0f, ammoText = 0f, reloadText = 0f, reloadSecondsText = 0f;
             if (card.cardStats != null && !IsUltimateCard(card))
             {
                 foreach (CardInfoStat stat in card.cardStats)
@@ -219,7 +219,7 @@ namespace SolbeRel
                         // seconds.
                         float delta = positiveRow ? (faster ? amountNumber : -amountNumber) : Mathf.Abs(amountNumber) * (stat.positive ? 1f : -1f);
                         if (percentAmount) reloadText += delta / 100f;
-                        else if (seconds || !faster) reloadWorldText += delta;
+                        else if (seconds || !faster) reloadSecondsText += delta;
                     }
                 }
             }
@@ -231,12 +231,12 @@ namespace SolbeRel
             if (Mathf.Abs(reflects) < 0.0001f) reflects = reflectsText;
             if (Mathf.Abs(ammo) < 0.0001f) ammo = ammoText;
             if (Mathf.Abs(reload) < 0.0001f) reload = reloadText;
-            if (Mathf.Abs(reloadWorld) < 0.0001f) reloadWorld = reloadWorldText;
+            if (Mathf.Abs(reloadSeconds) < 0.0001f) reloadSeconds = reloadSecondsText;
 
             return ClassScoring.Score(new CardTraits
             {
                 Damage = damage, Health = health, BulletSpeed = speed, Lifesteal = lifesteal, RegenPercent = regen,
-                Bounces = reflects, Ammo = ammo, ReloadPercent = reload, ReloadSeconds = reloadWorld,
+                Bounces = reflects, Ammo = ammo, ReloadPercent = reload, ReloadSeconds = reloadSeconds,
                 Block = hasBlock, ImprovedBlock = improvedBlock
             });
         }

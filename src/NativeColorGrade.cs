@@ -46,9 +46,9 @@ namespace SolbeRel
                     signature = signature * 31 + (active ? lut.GetInstanceID() : 0);
                     signature = signature * 31 + (int)QualitySettings.activeColorSpace;
                     if (settings != null)
-                        foreach (System.Reflection.FieldInfo @field in settings.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public))
+                        foreach (System.Reflection.FieldInfo parameterField in settings.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public))
                         {
-                            object parameter = @field.GetValue(settings);
+                            object parameter = parameterField.GetValue(settings);
                             if (parameter != null)
                             {
                                 // Post-processing parameters wrap their setting in a public

@@ -95,8 +95,8 @@ namespace SolbeRel
                         StampTree(spawn.AddToProjectile, kind, new HashSet<int>());
                     }
                 if (block)
-                    foreach (GameObject block2 in block.objectsToSpawn)
-                        StampTree(block2, kind, new HashSet<int>());
+                    foreach (GameObject spawned in block.objectsToSpawn)
+                        StampTree(spawned, kind, new HashSet<int>());
                 if (modifiers)
                     StampTree(modifiers.AddObjectToPlayer, kind, new HashSet<int>());
             }
