@@ -64,7 +64,7 @@ namespace SolbeRel
             yield break;
         }
 
-        private void SceneLoaded(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
+        private void SceneLoaded(Scene scene, LoadSceneMode mode)
         {
             // Any scene with "menu" in its name, in any case, also clears records, so returning to
             // the menu starts afresh.

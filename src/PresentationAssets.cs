@@ -27,7 +27,7 @@ namespace SolbeRel
         }
         private static readonly Dictionary<int, PlayerVisual> Players = new Dictionary<int, PlayerVisual>();
         private static readonly Dictionary<BuildClass, Texture2D> Icons = new Dictionary<BuildClass, Texture2D>();
-        private static readonly System.Reflection.FieldInfo FullBodyScale = AccessTools.Field(typeof(HealthHandler), "startHealthSpriteScale");
+        private static readonly FieldInfo FullBodyScale = AccessTools.Field(typeof(HealthHandler), "startHealthSpriteScale");
         private static Texture2D voidTexture;
         private static float nextSweep;
         private sealed class SpriteDraw
